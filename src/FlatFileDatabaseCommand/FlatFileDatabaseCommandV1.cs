@@ -142,6 +142,13 @@ namespace FlatFileDatabaseCommandV1NS
                         return;
                     }
 
+                    XmlNodeList collist = xmlDoc.SelectNodes("//root/col");
+                    for (int i = 0; i < collist.Count; i++)
+                    {
+                        colnames.Add(collist.Item(i).InnerText.ToString());
+                        types.Add(collist.Item(i).Attributes["type"].Value);
+                    }
+
                     for (int i = 0; i < recordslist.Count; i++)
                     {
                         List<string> newrecord = new List<string>();
@@ -252,9 +259,9 @@ namespace FlatFileDatabaseCommandV1NS
 
             dll_print_licence_info(p_fullname, p_licencenumber, p_valid);
 
-            return (Encoding.Unicode.GetString(p_fullname) + '\n' +
-                    Encoding.Unicode.GetString(p_licencenumber) + '\n' +
-                    Encoding.Unicode.GetString(p_valid));
+            return (Encoding.Unicode.GetString(p_fullname).TrimEnd('\0') + '\n' +
+                    Encoding.Unicode.GetString(p_licencenumber).TrimEnd('\0') + '\n' +
+                    Encoding.Unicode.GetString(p_valid).TrimEnd('\0'));
         }
 
         public string get_app_path()
@@ -263,7 +270,7 @@ namespace FlatFileDatabaseCommandV1NS
 
             dll_get_app_path(path);
 
-            return (Encoding.UTF8.GetString(path));
+            return (Encoding.UTF8.GetString(path).TrimEnd('\0'));
         }
 
         public void unload()

@@ -209,6 +209,13 @@ static void *query(const char *db, const char *q, const char *arg, unsigned char
     if (prepare(h, q, arg, NULL, &st) != SQLITE_OK)
         return error_result(msg, sqlite3_errmsg(h));
     add(&rows, "");
+    for (i = 0; i < sqlite3_column_count(st); i++) {
+        add(&rows, "<col type=\"");
+        add_xml(&rows, sqlite3_column_decltype(st, i) ? sqlite3_column_decltype(st, i) : "");
+        add(&rows, "\">");
+        add_xml(&rows, sqlite3_column_name(st, i));
+        add(&rows, "</col>");
+    }
     while ((rc = sqlite3_step(st)) == SQLITE_ROW) {
         add(&rows, "<r>");
         for (i = 0; i < sqlite3_column_count(st); i++) {
@@ -296,7 +303,7 @@ void *dll_show_databases(const char *db, unsigned char *msg)
     int i, n = scandir(data_dir, &names, NULL, alphasort);
     if (n < 0)
         return error_result(msg, "No data directory");
-    add(&rows, "");
+    add(&rows, "<col type=\"\">name</col>");
     for (i = 0; i < n; i++) {
         size_t len = strlen(names[i]->d_name);
         if (len > 3 && strcmp(names[i]->d_name + len - 3, ".db") == 0) {

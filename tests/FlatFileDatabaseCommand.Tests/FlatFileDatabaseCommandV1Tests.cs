@@ -112,15 +112,17 @@ namespace FlatFileDatabaseCommandTests
         }
 
         [Fact]
-        public void execute_reader_gives_records_with_null()
+        public void execute_reader_gives_columns_and_records_with_null()
         {
             FlatFileDatabaseCommandV1 db = open("shop");
-            db.execute("CREATE TABLE items (name TEXT, note TEXT)");
+            db.execute("CREATE TABLE items (name TEXT, note VARCHAR(20))");
             db.execute("INSERT INTO items VALUES ('pen', 'a <blue> & red one')");
             db.execute("INSERT INTO items VALUES ('ink', NULL)");
 
-            FlatFileDatabaseCommandV1.DataReader reader = db.execute_reader("SELECT name, note FROM items ORDER BY rowid");
-            Assert.Equal(rows(new[] { "pen", "a <blue> & red one" }, new[] { "ink", null }), reader.records);
+            FlatFileDatabaseCommandV1.DataReader reader = db.execute_reader("SELECT name, note, length(name) AS size FROM items ORDER BY rowid");
+            Assert.Equal(new[] { "name", "note", "size" }, reader.colnames);
+            Assert.Equal(new[] { "TEXT", "VARCHAR(20)", "" }, reader.types);
+            Assert.Equal(rows(new[] { "pen", "a <blue> & red one", "3" }, new[] { "ink", null, "3" }), reader.records);
             Assert.Equal("2 rows", reader.message);
             reader.close();
         }
@@ -146,6 +148,18 @@ namespace FlatFileDatabaseCommandTests
 
             db = new FlatFileDatabaseCommandV1("shop", "", path);
             Assert.True(db.execute("CREATE TABLE items (name TEXT)"));
+        }
+
+        [Fact]
+        public void get_app_path_is_the_data_directory()
+        {
+            Assert.Equal(path, open("shop").get_app_path());
+        }
+
+        [Fact]
+        public void print_licence_info_reports_no_valid_licence()
+        {
+            Assert.Equal("Full name: none, this is the stand-in engine\nLicence number: none\nValid: no", open("shop").print_licence_info());
         }
 
         [Fact]
