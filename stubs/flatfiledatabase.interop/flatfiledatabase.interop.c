@@ -86,12 +86,13 @@ static void add_xml(text_t *t, const char *s)
     }
 }
 
-/* Wraps the <r> rows in t into the XML that DataReader reads, and frees t. */
+#define ROWS_START "<root><hasrows>1</hasrows>"
+
+/* Ends the XML in t, begun with ROWS_START, that DataReader reads, and frees t. */
 static void *rows_result(text_t *t, long rows, unsigned char *msg)
 {
     char count[64];
     void *out;
-    text_t xml = { 0 };
     if (rows == 0) {
         free(t->s);
         say(msg, "No rows", 1);
@@ -99,11 +100,8 @@ static void *rows_result(text_t *t, long rows, unsigned char *msg)
     }
     snprintf(count, sizeof count, "%ld %s", rows, rows == 1 ? "row" : "rows");
     say(msg, count, 1);
-    add(&xml, "<root><hasrows>1</hasrows>");
-    add(&xml, t->s);
-    add(&xml, "</root>");
-    out = result(xml.s);
-    free(xml.s);
+    add(t, "</root>");
+    out = result(t->s);
     free(t->s);
     return out;
 }
@@ -208,7 +206,7 @@ static void *query(const char *db, const char *q, const char *arg, unsigned char
         return error_result(msg, "Not logged in");
     if (prepare(h, q, arg, NULL, &st) != SQLITE_OK)
         return error_result(msg, sqlite3_errmsg(h));
-    add(&rows, "");
+    add(&rows, ROWS_START);
     for (i = 0; i < sqlite3_column_count(st); i++) {
         add(&rows, "<col type=\"");
         add_xml(&rows, sqlite3_column_decltype(st, i) ? sqlite3_column_decltype(st, i) : "");
@@ -265,13 +263,17 @@ int dll_login(const char *db, const char *password, unsigned char *msg)
         && sqlite3_step(st) == SQLITE_ROW)
         ok = strcmp((const char *)sqlite3_column_text(st, 0), password) == 0;
     sqlite3_finalize(st);
-    if (ok && (i = login_of(file)) >= 0)
-        forget(i);
-    for (i = 0; ok && i < MAX_LOGINS && logins[i].db; i++)
-        ;
-    if (!ok || i == MAX_LOGINS) {
+    if (!ok) {
         sqlite3_close(h);
-        return say(msg, ok ? "Too many logins" : "Wrong password", 0);
+        return say(msg, "Wrong password", 0);
+    }
+    if ((i = login_of(file)) >= 0)
+        forget(i);
+    for (i = 0; i < MAX_LOGINS && logins[i].db; i++)
+        ;
+    if (i == MAX_LOGINS) {
+        sqlite3_close(h);
+        return say(msg, "Too many logins", 0);
     }
     strcpy(logins[i].file, file);
     logins[i].db = h;
@@ -303,7 +305,7 @@ void *dll_show_databases(const char *db, unsigned char *msg)
     int i, n = scandir(data_dir, &names, NULL, alphasort);
     if (n < 0)
         return error_result(msg, "No data directory");
-    add(&rows, "<col type=\"\">name</col>");
+    add(&rows, ROWS_START "<col type=\"\">name</col>");
     for (i = 0; i < n; i++) {
         size_t len = strlen(names[i]->d_name);
         if (len > 3 && strcmp(names[i]->d_name + len - 3, ".db") == 0) {
