@@ -293,6 +293,7 @@ namespace FlatFileDatabaseCommandV1NS
             byte[] sql1 = Encoding.UTF8.GetBytes(sql);
             
             bool qequal = false;
+            this.message = null;
 
             if (sql_arr[0].Equals("INSERT", StringComparison.OrdinalIgnoreCase))
             {
@@ -373,6 +374,10 @@ namespace FlatFileDatabaseCommandV1NS
                     this.last_insert_id_or_affected_rows = Convert.ToInt64(this.message);
                 }
 
+            }
+            else if (this.message == null)
+            {
+                this.message = get_alphanum(Encoding.Unicode.GetString(msg_out));
             }
 
 

@@ -178,6 +178,7 @@ namespace FlatFileDatabaseCommandTests
             Assert.Equal("Invalid command!", db.execute_reader("PRAGMA user_version").message);
 
             Assert.False(db.execute("INSERT INTO nowhere VALUES (1)"));
+            Assert.Equal("no such table", db.message);
             Assert.Equal("Error!", db.execute_reader("SELECT * FROM nowhere").message);
         }
     }
