@@ -365,19 +365,18 @@ namespace FlatFileDatabaseCommandV1NS
                 this.last_return_val = false;
             }
 
-            if (this.last_return_val)
+            if (this.message == null)
             {
                 this.message = get_alphanum(Encoding.Unicode.GetString(msg_out));
+            }
 
+            if (this.last_return_val)
+            {
                 if (qequal)
                 {
                     this.last_insert_id_or_affected_rows = Convert.ToInt64(this.message);
                 }
 
-            }
-            else if (this.message == null)
-            {
-                this.message = get_alphanum(Encoding.Unicode.GetString(msg_out));
             }
 
 
