@@ -77,7 +77,7 @@ namespace FlatFileDatabaseCommandV1NS
 
                 string[] sql_arr = sql.Split(' ');
 
-                bool do_exception = false;
+                bool invalid_command = false;
 
                 if (sql_arr[0].Equals("SELECT", StringComparison.OrdinalIgnoreCase))
                 {
@@ -108,14 +108,14 @@ namespace FlatFileDatabaseCommandV1NS
                 }
                 else
                 {
-                    do_exception = true;
+                    invalid_command = true;
                 }
 
                 string xml_result = "";
-                if(!do_exception) 
+                if(!invalid_command) 
                     xml_result = Marshal.PtrToStringUni(intPtr);
 
-                if (!do_exception && xml_result != "ERROR" && xml_result != "")
+                if (!invalid_command && xml_result != "ERROR" && xml_result != "")
                 {
                     records.Clear();
 
@@ -176,11 +176,11 @@ namespace FlatFileDatabaseCommandV1NS
 
                 }
 
-                if (!do_exception && xml_result != "ERROR" && xml_result != "")
+                if (!invalid_command && xml_result != "ERROR" && xml_result != "")
                 {
                     message = get_alphanum(Encoding.Unicode.GetString(msg_out));
                 } else {
-                    if (do_exception)
+                    if (invalid_command)
                     {
 
                         message = "Invalid command!";
