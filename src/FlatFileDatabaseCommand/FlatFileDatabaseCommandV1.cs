@@ -292,23 +292,23 @@ namespace FlatFileDatabaseCommandV1NS
             byte[] msg_out = new byte[1024];
             byte[] sql1 = Encoding.UTF8.GetBytes(sql);
             
-            bool qequal = false;
+            bool returns_id_or_rows = false;
             this.message = null;
 
             if (sql_arr[0].Equals("INSERT", StringComparison.OrdinalIgnoreCase))
             {
                 this.last_return_val = dll_insert(db1, sql1, msg_out);
-                qequal = true;
+                returns_id_or_rows = true;
             }
             else if (sql_arr[0].Equals("UPDATE", StringComparison.OrdinalIgnoreCase))
             {
                 this.last_return_val = dll_update(db1, sql1, msg_out);
-                qequal = true;
+                returns_id_or_rows = true;
             }
             else if (sql_arr[0].Equals("DELETE", StringComparison.OrdinalIgnoreCase))
             {
                 this.last_return_val = dll_delete(db1, sql1, msg_out);
-                qequal = true;
+                returns_id_or_rows = true;
             }
             else if (sql_arr[0].Equals("CREATE", StringComparison.OrdinalIgnoreCase) && sql_arr.Count() > 2)
             {
@@ -372,7 +372,7 @@ namespace FlatFileDatabaseCommandV1NS
 
             if (this.last_return_val)
             {
-                if (qequal)
+                if (returns_id_or_rows)
                 {
                     this.last_insert_id_or_affected_rows = Convert.ToInt64(this.message);
                 }
