@@ -48,7 +48,7 @@ namespace FlatFileDatabaseCommandV1NS
         [DllImport("flatfiledatabase.interop.dll", CharSet = CharSet.Ansi)]     public static extern bool dll_drop_function(byte[] db, byte[] sql, byte[] message);
         [DllImport("flatfiledatabase.interop.dll", CharSet = CharSet.Ansi)]     public static extern bool dll_drop_database(byte[] db, byte[] sql, byte[] message);
 
-        [DllImport("flatfiledatabase.interop.dll")] public static extern void dll_rs_close(IntPtr intPtr);
+        [DllImport("flatfiledatabase.interop.dll")] public static extern void dll_rs_close(IntPtr result_ptr);
 
         public class DataReader
         {
@@ -61,7 +61,7 @@ namespace FlatFileDatabaseCommandV1NS
 
             public long last_insert_id_or_affected_rows = 0;
 
-            private IntPtr intPtr = IntPtr.Zero;
+            private IntPtr result_ptr = IntPtr.Zero;
             public List<string> colnames = new List<string>();
             public List<string> types = new List<string>();
             public List<List<string>> records = new List<List<string>>();
@@ -81,30 +81,30 @@ namespace FlatFileDatabaseCommandV1NS
 
                 if (sql_arr[0].Equals("SELECT", StringComparison.OrdinalIgnoreCase))
                 {
-                    intPtr = dll_select(db1, sql1, msg_out);
+                    result_ptr = dll_select(db1, sql1, msg_out);
                 }
                 else if (sql_arr[0].Equals("SHOW", StringComparison.OrdinalIgnoreCase) && sql_arr.Count() > 1)
                 {
                     if (sql_arr[1].Equals("DATABASES", StringComparison.OrdinalIgnoreCase))
-                        intPtr = dll_show_databases(db1, msg_out);
+                        result_ptr = dll_show_databases(db1, msg_out);
 
                     else if (sql_arr[1].Equals("TABLES", StringComparison.OrdinalIgnoreCase))
-                        intPtr = dll_show_tables(db1, sql1, msg_out);
+                        result_ptr = dll_show_tables(db1, sql1, msg_out);
 
                     else if (sql_arr[1].Equals("TABLE", StringComparison.OrdinalIgnoreCase))
-                        intPtr = dll_show_table(db1, sql1, msg_out);
+                        result_ptr = dll_show_table(db1, sql1, msg_out);
 
                     else if (sql_arr[1].Equals("FUNCTIONS", StringComparison.OrdinalIgnoreCase))
-                        intPtr = dll_show_functions(db1, sql1, msg_out);
+                        result_ptr = dll_show_functions(db1, sql1, msg_out);
 
                     else if (sql_arr[1].Equals("FUNCTION", StringComparison.OrdinalIgnoreCase))
-                        intPtr = dll_show_function(db1, sql1, msg_out);
+                        result_ptr = dll_show_function(db1, sql1, msg_out);
 
                     else if (sql_arr[1].Equals("INDEXES", StringComparison.OrdinalIgnoreCase))
-                        intPtr = dll_show_indexes(db1, sql1, msg_out);
+                        result_ptr = dll_show_indexes(db1, sql1, msg_out);
 
                     else if (sql_arr[1].Equals("INDEX", StringComparison.OrdinalIgnoreCase))
-                        intPtr = dll_show_index(db1, sql1, msg_out);
+                        result_ptr = dll_show_index(db1, sql1, msg_out);
                 }
                 else
                 {
@@ -113,7 +113,7 @@ namespace FlatFileDatabaseCommandV1NS
 
                 string xml_result = "";
                 if(!invalid_command) 
-                    xml_result = Marshal.PtrToStringUni(intPtr);
+                    xml_result = Marshal.PtrToStringUni(result_ptr);
 
                 if (!invalid_command && xml_result != "ERROR" && xml_result != "")
                 {
@@ -193,10 +193,10 @@ namespace FlatFileDatabaseCommandV1NS
 
             public void close()
             {
-                if (intPtr != IntPtr.Zero)
+                if (result_ptr != IntPtr.Zero)
                 {
-                    dll_rs_close(intPtr);
-                    intPtr = IntPtr.Zero;
+                    dll_rs_close(result_ptr);
+                    result_ptr = IntPtr.Zero;
                 }
             }
 
