@@ -138,14 +138,14 @@ namespace FlatFileDatabaseCommandV1NS
                     if (hasrows.Count == 0)
                     {
                         XmlNodeList messagelist = xmlDoc.SelectNodes("//root/message");
-                        message = messagelist.Count > 0 ? messagelist.Item(0).InnerText.ToString() : "There is no rows!";
+                        message = messagelist.Count > 0 ? messagelist.Item(0).InnerText : "There is no rows!";
                         return;
                     }
 
                     XmlNodeList collist = xmlDoc.SelectNodes("//root/col");
                     for (int i = 0; i < collist.Count; i++)
                     {
-                        colnames.Add(collist.Item(i).InnerText.ToString());
+                        colnames.Add(collist.Item(i).InnerText);
                         types.Add(collist.Item(i).Attributes["type"].Value);
                     }
 
@@ -161,7 +161,7 @@ namespace FlatFileDatabaseCommandV1NS
                                 newrecord.Add(null);
                             } else
                             {
-                                newrecord.Add(childnodes.Item(j).InnerText.ToString());
+                                newrecord.Add(childnodes.Item(j).InnerText);
                             }
                         }
 
