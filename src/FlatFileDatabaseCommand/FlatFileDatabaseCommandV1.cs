@@ -280,8 +280,7 @@ namespace FlatFileDatabaseCommandV1NS
 
         public DataReader execute_reader(string sql)
         {
-            DataReader result = new DataReader(db, password, sql);
-            return result;
+            return new DataReader(db, password, sql);
         }
 
         public bool execute(string sql)
